@@ -1,9 +1,9 @@
 #!/usr/bin/env python3
 """Stand-in for the releases backend https://releases-backend.example, which can't be had here.
 An HTTP proxy on 127.0.0.1: CONNECT releases-backend.example:443 is answered in TLS with a certificate made on the
-first start and trusted by Mono (cert-sync --user); GET /rest/v1/TABLE?... queries the rows in DATA/TABLE.json,
-any other GET serves the file DATA/PATH. Usage: releases_backend.py DATA PORT; run the program with
-http_proxy=http://127.0.0.1:PORT."""
+first start (with a subject of its own, as Mono's store files certificates by subject) and trusted by Mono at each
+start; GET /rest/v1/TABLE?... queries the rows in DATA/TABLE.json, any other GET serves the file DATA/PATH.
+Usage: releases_backend.py DATA PORT; run the program with http_proxy=http://127.0.0.1:PORT."""
 import json, os, ssl, subprocess, sys
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qsl, unquote, urlsplit
@@ -48,8 +48,8 @@ class Backend(BaseHTTPRequestHandler):
 if __name__ == '__main__':
     data, port = sys.argv[1], int(sys.argv[2])
     if not os.path.isfile(CERT):
-        subprocess.run(['openssl', 'req', '-x509', '-newkey', 'rsa:2048', '-nodes', '-days', '3650', '-subj', '/CN=' + NAME,
+        subprocess.run(['openssl', 'req', '-x509', '-newkey', 'rsa:2048', '-nodes', '-days', '3650', '-subj', '/CN=%s/O=%s' % (NAME, os.urandom(8).hex()),
                         '-addext', 'subjectAltName=DNS:' + NAME, '-keyout', KEY, '-out', CERT], check=True, capture_output=True)
-        subprocess.run(['cert-sync', '--user', CERT], check=True, capture_output=True)
+    subprocess.run(['cert-sync', '--user', CERT], check=True, capture_output=True)
     tls = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER); tls.load_cert_chain(CERT, KEY)
     ThreadingHTTPServer(('127.0.0.1', port), Backend).serve_forever()
